@@ -1,0 +1,12 @@
+// Stand-in for Unity's engine: only the types and members that the plug-in and the other stand-ins use.
+namespace UnityEngine
+{
+    public struct Vector3
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
+    }
+    public class Transform { public Vector3 position; }
+    public class MonoBehaviour { public readonly Transform transform = new Transform(); }
+}
