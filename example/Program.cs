@@ -18,7 +18,8 @@ void Call(string message) => typeof(Plugin).GetMethod(message, BindingFlags.Inst
 Call("Awake");
 Heightmap[] maps = args.Skip(4).Select(Load).ToArray();
 var terrain = new TerrainComp { m_hmap = maps[0] };
-terrain.PaintCleared(new Vector3(Number(args[1]), 0f, Number(args[2])), new Vector3(Number(args[1]), 0f, Number(args[2])), new TerrainOp.Settings { m_paintType = type, m_paintRadius = Number(args[3]) });
+var point = new Vector3(Number(args[1]), 0f, Number(args[2]));
+terrain.PaintCleared(point, point, new TerrainOp.Settings { m_paintType = type, m_paintRadius = Number(args[3]) });
 for (int z = 0; z <= maps[0].m_width; z++) Console.WriteLine(string.Concat(Enumerable.Range(0, maps[0].m_width + 1).Select(x => terrain.m_paintMask[x, z] == null ? '.' : '#')));
 Call("OnDestroy");
 return 0;

@@ -19,8 +19,8 @@ namespace SlopeSafePaving.Tests
         static readonly MethodInfo PaintCleared = AccessTools.Method(typeof(TerrainComp), "PaintCleared");
         readonly TextWriter console = Console.Out; readonly StringWriter log = new StringWriter();
         Plugin plugin;
-        public JobTests() { Console.SetOut(log); Heightmap.Loaded.Clear(); }
-        public void Dispose() { if (plugin != null) Call("OnDestroy"); Heightmap.Loaded.Clear(); File.Delete(ConfigPath); Console.SetOut(console); }
+        public JobTests() { Console.SetOut(log); }
+        public void Dispose() { if (plugin != null) Call("OnDestroy"); File.Delete(ConfigPath); Console.SetOut(console); }
         void Load(string config = null)
         {
             if (config != null) { Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)); File.WriteAllText(ConfigPath, config); }
