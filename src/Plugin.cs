@@ -115,21 +115,21 @@ namespace SlopeSafePaving
                 // instruction after the bgt, so a guard inserted there runs whether the check is
                 // on or off.
                 if (!code[start].LoadsField(paintHeightCheck)) continue;
-                int height = start + 1;
-                while (height < code.Count && height - start < 18 && !code[height].Calls(getHeight)) height++;
+                int heightCall = start + 1;
+                while (heightCall < code.Count && heightCall - start < 18 && !code[heightCall].Calls(getHeight)) heightCall++;
                 // The GetHeight call must come within 18 instructions, or this candidate is
                 // skipped.
-                if (height >= code.Count || height - start >= 18) continue;
-                // joinIndex starts the map, x and z loads that feed GetHeight. nextLoop is the bgt
-                // whose target skips this point.
-                int joinIndex = start + 2, nextLoop = height + 2;
+                if (heightCall >= code.Count || heightCall - start >= 18) continue;
+                // loadStart is the first of the map, x and z loads that feed GetHeight. nextLoop is
+                // the bgt whose target skips this point.
+                int loadStart = start + 2, nextLoop = heightCall + 2;
                 if ((code[start + 1].opcode != OpCodes.Brfalse && code[start + 1].opcode != OpCodes.Brfalse_S) || nextLoop >= code.Count ||
                     (code[nextLoop].opcode != OpCodes.Bgt && code[nextLoop].opcode != OpCodes.Bgt_S)) continue;
                 int join = nextLoop + 1;
                 if (join >= code.Count || !(code[start + 1].operand is Label) || !code[join].labels.Contains((Label)code[start + 1].operand) ||
-                    code[joinIndex].opcode != OpCodes.Ldarg_0 || !code[joinIndex + 1].LoadsField(AccessTools.Field(typeof(TerrainComp), "m_hmap"))) continue;
+                    code[loadStart].opcode != OpCodes.Ldarg_0 || !code[loadStart + 1].LoadsField(AccessTools.Field(typeof(TerrainComp), "m_hmap"))) continue;
                 var load = new List<CodeInstruction>();
-                for (int copyIndex = joinIndex; copyIndex < height; copyIndex++)
+                for (int copyIndex = loadStart; copyIndex < heightCall; copyIndex++)
                 {
                     // The loads are replayed a second time, so they must not carry branches or
                     // exception block markers that duplicating would break.
