@@ -13,13 +13,13 @@ using Xunit;
 namespace SlopeSafePaving.Tests
 {
     // Each test loads Plugin as the mod loader does, then paints through the patched TerrainComp.PaintCleared.
-    public sealed class JobTests : IDisposable
+    public sealed class PluginTests : IDisposable
     {
         const string Guid = "cz.calvivo.slopesafepaving", ConfigPath = "BepInEx/config/" + Guid + ".cfg";
         static readonly MethodInfo PaintCleared = AccessTools.Method(typeof(TerrainComp), "PaintCleared");
         readonly TextWriter console = Console.Out; readonly StringWriter log = new StringWriter();
         Plugin plugin;
-        public JobTests() { Console.SetOut(log); }
+        public PluginTests() { Console.SetOut(log); }
         public void Dispose() { if (plugin != null) Call("OnDestroy"); File.Delete(ConfigPath); Console.SetOut(console); }
         void Load(string config = null)
         {
@@ -102,7 +102,7 @@ namespace SlopeSafePaving.Tests
             var game = new Harmony("tests.gameversion");
             try
             {
-                game.Patch(PaintCleared, transpiler: new HarmonyMethod(typeof(JobTests), nameof(BreakAnchor)));
+                game.Patch(PaintCleared, transpiler: new HarmonyMethod(typeof(PluginTests), nameof(BreakAnchor)));
                 Load();
                 Assert.Contains("could not patch this game version; filter is inactive", log.ToString());
                 Assert.False(Patched());
