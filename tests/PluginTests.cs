@@ -20,7 +20,7 @@ namespace SlopeSafePaving.Tests
         readonly TextWriter console = Console.Out; readonly StringWriter log = new StringWriter();
         Plugin plugin;
         public PluginTests() { Console.SetOut(log); }
-        public void Dispose() { if (plugin != null) Call("OnDestroy"); File.Delete(ConfigPath); Console.SetOut(console); }
+        public void Dispose() { if (plugin != null) Call("OnDestroy"); if (File.Exists(ConfigPath)) File.Delete(ConfigPath); Console.SetOut(console); }
         void Load(string config = null)
         {
             if (config != null) { Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)); File.WriteAllText(ConfigPath, config); }
